@@ -436,7 +436,7 @@ namespace SunQuest
             return null;
         }
 
-        private static string SteamPath()
+        internal static string SteamPath()
         {
             string p = null;
             // The per-user SteamPath registry value comes first; a read failure falls through to

@@ -49,7 +49,7 @@ namespace SunQuest
         /// Hostname the headset client announces. OnAnnounced starts sessions only for this name,
         /// and Connect registers it as a Wi-Fi client in the session file.
         /// </summary>
-        const string SunClientHostname = "sunquest.client";
+        internal const string SunClientHostname = "sunquest.client";
         /// <summary>
         /// Port used both to switch the headset to wireless ADB (tcpip) and to reach it again, so
         /// wireless serials always read "&lt;ip&gt;:5555".
@@ -695,6 +695,9 @@ namespace SunQuest
                 AddLabel(0, labels[i], Theme.Body, Theme.Soft, 150, y);
                 values[i] = AddLabel(0, "…", Theme.BodyBold, Theme.Text, 280, y - 1, 280);
             }
+            // Un clic sur l'état d'ALVR permet d'indiquer son dossier.
+            values[4].Cursor = Cursors.Hand;
+            values[4].Click += (s, e) => PickAlvrFolder();
             // Two lines tall, since the performance text holds a line break.
             lblPerf = AddLabel(0, "", Theme.Small, Theme.Dim, 124, 424, 430);
             lblPerf.Height = Theme.Small.Height * 2 + 6;
@@ -1095,9 +1098,24 @@ namespace SunQuest
                 using (var g = Graphics.FromImage(result))
                     g.DrawImage(full, new Rectangle(Point.Empty, ClientSize), rect, GraphicsUnit.Pixel);
             }
+            // Mono's DrawToBitmap paints the window alone, without its controls.
+            if (Type.GetType("Mono.Runtime") != null) DrawControls(this, result, Point.Empty);
             if (hadIntro) intro.Visible = true;
             if (hadTour) tour.Visible = true;
             return result;
+        }
+
+        // Visible controls of parent at its offset at, bottom of the stack first, each with its own.
+        static void DrawControls(Control parent, Bitmap bmp, Point at)
+        {
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                var c = parent.Controls[i];
+                if (!c.Visible) continue;
+                var r = new Rectangle(at.X + c.Left, at.Y + c.Top, c.Width, c.Height);
+                c.DrawToBitmap(bmp, r);
+                DrawControls(c, bmp, r.Location);
+            }
         }
 
         /// <summary>
@@ -3115,7 +3133,7 @@ namespace SunQuest
             btnFirewall.Visible = lblFirewallHint.Visible = !fw;
 
             var advice = NetDiag.Advise(pc, hs, lastPing);
-            lblVerdict.Text = "Réseau : " + Lang.T(advice.Verdict);
+            lblVerdict.Text = "Réseau : " + advice.Verdict;
             // Score 3 or more is green, 2 the accent colour, 1 orange, lower red.
             lblVerdict.ForeColor = advice.Score >= 3 ? Theme.Green : advice.Score == 2 ? Theme.Electric : advice.Score == 1 ? Theme.Orange : Theme.Red;
             adviceBitrate = advice.BitrateMbps;
