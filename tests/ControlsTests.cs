@@ -24,7 +24,8 @@ namespace SunQuest.Tests
             File.Delete(ini);
             try
             {
-                using (var form = new MainForm())
+                var form = new MainForm();
+                try
                 {
                     var page = typeof(MainForm).GetField("page", BindingFlags.NonPublic | BindingFlags.Instance);
                     Raise(form, "OnShown", EventArgs.Empty);
@@ -46,6 +47,7 @@ namespace SunQuest.Tests
                     Assert.Equal(0, (int)page.GetValue(form));
                     Assert.True(new Config(ini).TutorialSeen);
                 }
+                finally { CoreTests.Shut(form); }
             }
             finally { File.Delete(ini); }
         }

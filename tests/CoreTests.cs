@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 // Lang, Theme and the environment are shared by the whole process: one test at a time.
@@ -9,6 +13,81 @@ namespace SunQuest.Tests
 {
     public class CoreTests
     {
+        static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+
+        internal static object Field(MainForm form, string name)
+        {
+            return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        // Stops what the window started (timers, headset viewer, tray icon): in the program the
+        // process ends with the window, here the next test goes on in the same process.
+        internal static void Shut(MainForm form)
+        {
+            foreach (var name in new[] { "timer", "statsTimer", "fxTimer", "previewTimer" })
+            {
+                var t = Field(form, name) as Timer;
+                if (t != null) t.Stop();
+            }
+            ((DesktopViewer)Field(form, "desktopViewer")).Stop();
+            var tray = Field(form, "tray") as NotifyIcon;
+            if (tray != null) tray.Visible = false;
+            form.Dispose();
+        }
+
+        [Fact]
+        public void Start_opens_the_connection_page_with_its_status_rows_and_journal_filled()
+        {
+            string ini = Path.Combine(Dir, "SunQuest.ini");
+            File.WriteAllText(ini, "Intro=False\nTutorialSeen=True\n");
+            var form = new MainForm();
+            try
+            {
+                form.Show();
+                var values = (Label[])Field(form, "values");
+                var clock = Stopwatch.StartNew();
+                while (values.Any(v => v.Text == "…") && clock.ElapsedMilliseconds < 20000) Application.DoEvents();
+                Assert.Equal(0, (int)Field(form, "page"));
+                Assert.All(values, v => Assert.NotEqual("…", v.Text));
+                Assert.Equal("Fermé", values[5].Text);
+                Assert.Contains("ADB trouvé", ((TextBox)Field(form, "log")).Text);
+            }
+            finally { Shut(form); File.Delete(ini); }
+        }
+
+        [Fact]
+        public void Start_in_japanese_with_a_theme_shows_the_fixed_ui_translated()
+        {
+            string ini = Path.Combine(Dir, "SunQuest.ini");
+            File.WriteAllText(ini, "Language=ja\nTheme=bleu\nIntro=False\nTutorialSeen=True\n");
+            // As Program.Main does before it runs the window.
+            var cfg = new Config(ini);
+            Theme.Apply(cfg.Theme);
+            Lang.Load(cfg.Language);
+            var form = new MainForm();
+            try
+            {
+                Assert.Equal("bleu", Theme.Current);
+                Assert.Equal("接続", ((MoonButton)Field(form, "btnConnect")).Text);
+                Assert.Contains(form.Controls.OfType<NavButton>(), b => b.Text == "設定");
+            }
+            finally { Shut(form); File.Delete(ini); Lang.Load("fr"); Theme.Apply("noir"); }
+        }
+
+        [Fact]
+        public void Shots_write_one_picture_per_page()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "sunquest-shots-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "SunQuest.exe") + "\" --shots \"" + dir + "\"") { UseShellExecute = false }))
+                    Assert.True(p.WaitForExit(60000));
+                Assert.Equal(new[] { "connexion.png", "corps.png", "guide.png", "parametres.png", "reglages.png", "wifi.png" },
+                    Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
+            }
+            finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+        }
+
         [Fact]
         public void Config_partial_file_keeps_defaults_and_survives_a_save()
         {
