@@ -36,7 +36,7 @@ namespace SunQuest.Tests
         }
 
         [Fact]
-        public void Start_opens_the_connection_page_with_its_status_rows_and_journal_filled()
+        public void StartOpensTheConnectionPageWithItsStatusRowsAndJournalFilled()
         {
             string ini = Path.Combine(Dir, "SunQuest.ini");
             File.WriteAllText(ini, "Intro=False\nTutorialSeen=True\n");
@@ -56,7 +56,7 @@ namespace SunQuest.Tests
         }
 
         [Fact]
-        public void Start_in_japanese_with_a_theme_shows_the_fixed_ui_translated()
+        public void StartInJapaneseWithAThemeShowsTheFixedUiTranslated()
         {
             string ini = Path.Combine(Dir, "SunQuest.ini");
             File.WriteAllText(ini, "Language=ja\nTheme=bleu\nIntro=False\nTutorialSeen=True\n");
@@ -75,7 +75,7 @@ namespace SunQuest.Tests
         }
 
         [Fact]
-        public void Shots_write_one_picture_per_page()
+        public void ShotsWriteOnePicturePerPage()
         {
             string dir = Path.Combine(Path.GetTempPath(), "sunquest-shots-" + Guid.NewGuid().ToString("N"));
             try
@@ -89,7 +89,7 @@ namespace SunQuest.Tests
         }
 
         [Fact]
-        public void Config_partial_file_keeps_defaults_and_survives_a_save()
+        public void ConfigPartialFileKeepsDefaultsAndSurvivesASave()
         {
             string ini = Path.GetTempFileName();
             try
@@ -115,7 +115,7 @@ namespace SunQuest.Tests
         }
 
         [Fact]
-        public void Lang_translates_whole_strings_and_falls_back_to_french()
+        public void LangTranslatesWholeStringsAndFallsBackToFrench()
         {
             try
             {
@@ -133,7 +133,7 @@ namespace SunQuest.Tests
         }
 
         [Fact]
-        public void Snapshot_tells_a_ready_device_and_a_wireless_serial()
+        public void SnapshotTellsAReadyDeviceAndAWirelessSerial()
         {
             Assert.False(new Snapshot { Serial = "1WMHH000000000", State = "unauthorized" }.Ready);
             var usb = new Snapshot { Serial = "1WMHH000000000", State = "device" };
