@@ -116,7 +116,7 @@ namespace SunQuest
             {
                 try
                 {
-                    if (SteamVrRunning()) Session();
+                    if (MainForm.IsRunning("vrserver")) Session();
                 }
                 catch (Exception ex)
                 {
@@ -129,13 +129,6 @@ namespace SunQuest
                 // Looks for SteamVR again every second, and still stops at once.
                 for (int i = 0; i < 10 && running; i++) Thread.Sleep(100);
             }
-        }
-
-        private static bool SteamVrRunning()
-        {
-            Process[] found = Process.GetProcessesByName("vrserver");
-            foreach (Process p in found) p.Dispose();
-            return found.Length > 0;
         }
 
         // One stay in SteamVR, from Init until SteamVR quits or Stop is called.

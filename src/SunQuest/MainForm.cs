@@ -2543,7 +2543,7 @@ namespace SunQuest
         /// Matches the process name without ".exe"; the process handles are disposed before
         /// returning.
         /// </summary>
-        static bool IsRunning(string name)
+        internal static bool IsRunning(string name)
         {
             var ps = Process.GetProcessesByName(name);
             bool any = ps.Length > 0;
