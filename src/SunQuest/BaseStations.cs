@@ -3,10 +3,12 @@
  * radio. SetPower listens to advertisements for a few seconds, keeps the names "LHB-" plus 8 hex
  * digits, then writes one byte to the power characteristic of each station: 0x01 on, 0x00 sleep.
  * Each step goes to the caller as a short French line; when nothing was switched, the last line
- * says why. A PC without a Bluetooth adapter throws.
+ * says why. A PC without a Bluetooth adapter throws. Windows' calls return IAsyncOperation, waited
+ * on here through AsTask; the written byte goes as an IBuffer.
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Windows.Devices.Bluetooth;
@@ -31,7 +33,7 @@ namespace SunQuest
         /// </summary>
         public static int SetPower(bool on, Action<string> progress)
         {
-            if (BluetoothAdapter.GetDefaultAsync().Result == null)
+            if (BluetoothAdapter.GetDefaultAsync().AsTask().Result == null)
                 throw new InvalidOperationException("Aucun adaptateur Bluetooth sur ce PC.");
 
             // Name to address; a station is heard many times, so the last address wins.
@@ -76,14 +78,14 @@ namespace SunQuest
         /// </summary>
         private static string Write(ulong address, byte value)
         {
-            using (var device = BluetoothLEDevice.FromBluetoothAddressAsync(address).Result)
+            using (var device = BluetoothLEDevice.FromBluetoothAddressAsync(address).AsTask().Result)
             {
                 if (device == null) return " injoignable.";
-                var services = device.GetGattServicesForUuidAsync(Service).Result;
+                var services = device.GetGattServicesForUuidAsync(Service).AsTask().Result;
                 if (services.Status != GattCommunicationStatus.Success) return " ne répond pas (" + services.Status + ").";
-                var characteristics = services.Services.Count == 0 ? null : services.Services[0].GetCharacteristicsForUuidAsync(Power).Result;
+                var characteristics = services.Services.Count == 0 ? null : services.Services[0].GetCharacteristicsForUuidAsync(Power).AsTask().Result;
                 if (characteristics == null || characteristics.Characteristics.Count == 0) return " n'a pas le service d'alimentation.";
-                var status = characteristics.Characteristics[0].WriteValueAsync(new[] { value }).Result;
+                var status = characteristics.Characteristics[0].WriteValueAsync(new[] { value }.AsBuffer()).AsTask().Result;
                 return status == GattCommunicationStatus.Success ? null : " a refusé l'écriture (" + status + ").";
             }
         }

@@ -81,7 +81,7 @@ namespace SunQuest
         }
     }
 
-    /// <summary>Horizontal slider from min to max by step, moved by mouse, arrow keys, Home and End.</summary>
+    /// <summary>Horizontal slider from min to max by step, moved by the mouse.</summary>
     internal class MoonSlider : SpaceControl
     {
         private readonly int min, max, step;
@@ -111,18 +111,8 @@ namespace SunQuest
         // The track runs between the knob's centre at either end, 10 px inside each edge.
         private int ValueAt(int x) { return min + (int)Math.Round((x - 10) * (double)(max - min) / Math.Max(1, Width - 20)); }
 
-        protected override void OnMouseDown(MouseEventArgs e) { if (e.Button == MouseButtons.Left) { Focus(); Value = ValueAt(e.X); } base.OnMouseDown(e); }
+        protected override void OnMouseDown(MouseEventArgs e) { if (e.Button == MouseButtons.Left) Value = ValueAt(e.X); base.OnMouseDown(e); }
         protected override void OnMouseMove(MouseEventArgs e) { if (e.Button == MouseButtons.Left) Value = ValueAt(e.X); base.OnMouseMove(e); }
-        protected override bool IsInputKey(Keys keyData) { return (keyData & Keys.KeyCode) >= Keys.Left && (keyData & Keys.KeyCode) <= Keys.Down || base.IsInputKey(keyData); }
-
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Down) Value -= step;
-            else if (e.KeyCode == Keys.Right || e.KeyCode == Keys.Up) Value += step;
-            else if (e.KeyCode == Keys.Home) Value = min;
-            else if (e.KeyCode == Keys.End) Value = max;
-            base.OnKeyDown(e);
-        }
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -135,14 +125,11 @@ namespace SunQuest
             if (x > 10)
                 using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(10, track.Y, x - 9, 4), Theme.Alpha(Theme.Maple, a), Theme.Alpha(Theme.Electric, a), 0f))
                     g.FillRectangle(b, 10, track.Y, x - 10, 4);
-            // The knob is a small moon with a halo while the cursor is over the control or it has the focus.
-            if (Enabled && (Hover || Focused)) Theme.Glow(g, new RectangleF(x - 16, cy - 16, 32, 32), Theme.Alpha(Theme.MoonLight, 90));
+            // The knob is a small moon with a halo while the cursor is over the control.
+            if (Enabled && Hover) Theme.Glow(g, new RectangleF(x - 16, cy - 16, 32, 32), Theme.Alpha(Theme.MoonLight, 90));
             using (SolidBrush b = new SolidBrush(Theme.Alpha(Theme.MoonLight, a))) g.FillEllipse(b, x - 8, cy - 8, 16, 16);
             using (Pen p = new Pen(Theme.Alpha(Theme.Electric, a), 1.5f)) g.DrawEllipse(p, x - 8, cy - 8, 16, 16);
         }
-
-        protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
-        protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
     }
 
     /// <summary>Square sidebar button with a line icon; its Text is the page name shown by NavTip.</summary>

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the PC's Bluetooth radio and the Lighthouse 2.0 base stations around it: the few
- * Windows Bluetooth LE calls BaseStations makes, with Windows' names and namespaces, returning
- * Tasks (Windows returns IAsyncOperation, and WriteValueAsync takes an IBuffer, here a byte[]).
+ * Windows Bluetooth LE calls BaseStations makes, with Windows' names, namespaces and shapes: each
+ * returns an IAsyncOperation, finished at once, that AsTask turns into a Task, and WriteValueAsync
+ * takes the IBuffer that AsBuffer makes of a byte[].
  * State: $SUNQUEST_STANDIN/bluetooth/stations, one device per line, its name then " on" or " off"
  * for a base station (without them, another BLE device). No file: no adapter. A scan hears every
  * line at once, then stops; a device's address is its line number; a power write rewrites its line.
@@ -9,22 +10,72 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
+using Windows.Foundation;
+using Windows.Storage.Streams;
 
 namespace Windows.Foundation
 {
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
+
+    public interface IAsyncOperation<TResult>
+    {
+        TResult GetResults();
+    }
+
+    // Every simulated call has its answer when it returns.
+    internal sealed class Finished<TResult> : IAsyncOperation<TResult>
+    {
+        private readonly TResult result;
+
+        public Finished(TResult result) { this.result = result; }
+
+        public TResult GetResults() { return result; }
+    }
+}
+
+namespace Windows.Storage.Streams
+{
+    // Windows' byte buffer; here the bytes stay in the array AsBuffer was given.
+    public interface IBuffer { }
+}
+
+namespace System
+{
+    public static class WindowsRuntimeSystemExtensions
+    {
+        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source)
+        {
+            return Task.FromResult(source.GetResults());
+        }
+    }
+}
+
+namespace System.Runtime.InteropServices.WindowsRuntime
+{
+    public static class WindowsRuntimeBufferExtensions
+    {
+        public static IBuffer AsBuffer(this byte[] source) { return new ArrayBuffer(source); }
+    }
+
+    internal sealed class ArrayBuffer : IBuffer
+    {
+        public readonly byte[] Bytes;
+
+        public ArrayBuffer(byte[] bytes) { Bytes = bytes; }
+    }
 }
 
 namespace Windows.Devices.Bluetooth
 {
     public class BluetoothAdapter
     {
-        public static Task<BluetoothAdapter> GetDefaultAsync()
+        public static IAsyncOperation<BluetoothAdapter> GetDefaultAsync()
         {
-            return Task.FromResult(File.Exists(Radio.StatePath) ? new BluetoothAdapter() : null);
+            return new Finished<BluetoothAdapter>(File.Exists(Radio.StatePath) ? new BluetoothAdapter() : null);
         }
     }
 
@@ -36,18 +87,18 @@ namespace Windows.Devices.Bluetooth
         private BluetoothLEDevice(ulong address, string name) { Address = address; Name = name; }
 
         /// <summary>Null when no device sits at that line of the state file.</summary>
-        public static Task<BluetoothLEDevice> FromBluetoothAddressAsync(ulong address)
+        public static IAsyncOperation<BluetoothLEDevice> FromBluetoothAddressAsync(ulong address)
         {
             string[] device = Radio.At(Radio.Lines(), address);
-            return Task.FromResult(device == null ? null : new BluetoothLEDevice(address, device[0]));
+            return new Finished<BluetoothLEDevice>(device == null ? null : new BluetoothLEDevice(address, device[0]));
         }
 
         /// <summary>Unreachable once the device's line is gone; only a station serves the power service.</summary>
-        public Task<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid uuid)
+        public IAsyncOperation<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid uuid)
         {
             string[] device = Radio.At(Radio.Lines(), Address);
             bool here = device != null && device[0] == Name;
-            return Task.FromResult(new GattDeviceServicesResult
+            return new Finished<GattDeviceServicesResult>(new GattDeviceServicesResult
             {
                 Status = here ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable,
                 Services = here && device[1] != null && uuid == Radio.PowerService ? new[] { new GattDeviceService(this) } : new GattDeviceService[0],
@@ -140,10 +191,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         internal GattDeviceService(BluetoothLEDevice device) { this.device = device; }
 
-        public Task<GattCharacteristicsResult> GetCharacteristicsForUuidAsync(Guid uuid)
+        public IAsyncOperation<GattCharacteristicsResult> GetCharacteristicsForUuidAsync(Guid uuid)
         {
             var found = uuid == Radio.PowerCharacteristic ? new[] { new GattCharacteristic(device) } : new GattCharacteristic[0];
-            return Task.FromResult(new GattCharacteristicsResult { Characteristics = found });
+            return new Finished<GattCharacteristicsResult>(new GattCharacteristicsResult { Characteristics = found });
         }
     }
 
@@ -154,15 +205,15 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         internal GattCharacteristic(BluetoothLEDevice device) { this.device = device; }
 
         /// <summary>0x01 turns the station on, any other byte puts it to sleep; Unreachable once its line is gone.</summary>
-        public Task<GattCommunicationStatus> WriteValueAsync(byte[] value)
+        public IAsyncOperation<GattCommunicationStatus> WriteValueAsync(IBuffer value)
         {
             string[] lines = Radio.Lines();
             string[] station = Radio.At(lines, device.Address);
             if (station == null || station[0] != device.Name || station[1] == null)
-                return Task.FromResult(GattCommunicationStatus.Unreachable);
-            lines[device.Address - 1] = station[0] + (value[0] == 1 ? " on" : " off");
+                return new Finished<GattCommunicationStatus>(GattCommunicationStatus.Unreachable);
+            lines[device.Address - 1] = station[0] + (((ArrayBuffer)value).Bytes[0] == 1 ? " on" : " off");
             File.WriteAllLines(Radio.StatePath, lines);
-            return Task.FromResult(GattCommunicationStatus.Success);
+            return new Finished<GattCommunicationStatus>(GattCommunicationStatus.Success);
         }
     }
 }
