@@ -404,8 +404,8 @@ namespace SunQuest
         /// </summary>
         bool launchedSteamVr, autoPaused;
         /// <summary>
-        /// Time of the last announcement; a gap of more than 10 s marks the next one as a fresh app
-        /// launch.
+        /// Time of the last announcement, or of the disconnect that paused auto-start; a gap of
+        /// more than 10 s marks the next one as a fresh app launch.
         /// </summary>
         DateTime lastAnnounce = DateTime.MinValue;
         /// <summary>
@@ -1219,7 +1219,11 @@ namespace SunQuest
             full.Click += (s, e) =>
             {
                 var path = Path.Combine(appDir, "Tutoriel.html");
-                if (File.Exists(path)) Process.Start(path);
+                if (File.Exists(path))
+                {
+                    try { Process.Start(path); }
+                    catch (Exception ex) { Log("Impossible d'ouvrir le tutoriel : " + ex.Message); }
+                }
                 else MessageBox.Show(this, Lang.T("Le fichier Tutoriel.html n'est pas à côté de SunQuest.exe."), "SunQuest");
             };
         }
@@ -2877,7 +2881,7 @@ namespace SunQuest
                     Adb.Run("-s " + s.Serial + " shell am force-stop " + s.AlvrPackage, 8000);
                 SetKeepAwake(s.Serial, false);
             }
-            else autoPaused = true;  // casque sans ADB : pas de redémarrage sur la même annonce
+            else { autoPaused = true; lastAnnounce = DateTime.UtcNow; }  // casque sans ADB : pas de redémarrage sur la même annonce
             // Ends the discovery pause started by Connect or RestartSteamVr.
             Discovery.PauseFor(0);
 

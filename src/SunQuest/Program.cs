@@ -27,10 +27,6 @@ namespace SunQuest
                 try { EventWaitHandle.OpenExisting("Local\\SunQuest-show").Set(); } catch { }
                 return;
             }
-            // Keeps the mutex reachable until Main returns, so it is not collected and released
-            // while the form runs.
-            GC.KeepAlive(mutex);
-
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // INI next to the executable, so the whole thing stays movable.
@@ -39,6 +35,9 @@ namespace SunQuest
             Lang.Load(cfg.Language);
             Theme.ApplyFonts(Lang.Code);
             Application.Run(new MainForm());
+            // Keeps the mutex reachable until Main returns, so it is not collected and released
+            // while the form runs.
+            GC.KeepAlive(mutex);
         }
     }
 }
