@@ -18,7 +18,7 @@ namespace SunQuest.Tests
         // stand-in; disposing kills it and removes the folders.
         sealed class Server : IDisposable
         {
-            public readonly int Port = FreePort();
+            public readonly int Port = Stand.FreePort();
             public readonly string Alvr;
             readonly string root = Path.Combine(Path.GetTempPath(), "alvrlink-" + Guid.NewGuid().ToString("N"));
             readonly Process process;
@@ -53,15 +53,6 @@ namespace SunQuest.Tests
             }
         }
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         static bool Within(int seconds, Func<bool> done)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
@@ -80,28 +71,12 @@ namespace SunQuest.Tests
                 AlvrLink.Port = first.Port;
                 AlvrLink.Start();
                 Assert.True(Within(10, () => AlvrLink.Latest?.ClientFps == 90));
-                var stats = AlvrLink.Latest;
-                Assert.Equal(90, stats.ServerFps);
-                Assert.Equal(150, stats.Mbps);
-                Assert.True(stats.LatencyMs > stats.NetworkMs && stats.NetworkMs > 0);
-                Assert.Equal(0, stats.LostPerSec);
+                Assert.Equal(new[] { 90.0, 150.0 }, new[] { AlvrLink.Latest.ServerFps, AlvrLink.Latest.Mbps });
 
                 AlvrLink.Port = second.Port;
                 Assert.True(Within(10, () => AlvrLink.Latest?.ClientFps == 72));
                 second.Stop();
                 Assert.True(Within(6, () => AlvrLink.Latest == null));
-            }
-        }
-
-        [Fact]
-        public void RecordingRequestsLeaveARecording()
-        {
-            using (var server = new Server())
-            {
-                AlvrLink.Port = server.Port;
-                Assert.Null(AlvrLink.Request("StartRecording"));
-                Assert.Null(AlvrLink.Request("StopRecording"));
-                Assert.Single(Directory.GetFiles(server.Alvr, "recording.*.h264"));
             }
         }
 

@@ -1,3 +1,8 @@
+/*
+ * The base stations over the Bluetooth stand-in, which reads $SUNQUEST_STANDIN/bluetooth/stations:
+ * the Corps et trackers page's buttons, and the rule that only "LHB-" plus 8 hex digits is a
+ * station.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -5,29 +10,35 @@ using Xunit;
 
 namespace SunQuest.Tests
 {
-    // The Bluetooth stand-in reads $SUNQUEST_STANDIN/bluetooth/stations (tests/run.sh gives a fresh folder).
     public class BaseStationsTests
     {
-        private static readonly string Stations = Path.Combine(Environment.GetEnvironmentVariable("SUNQUEST_STANDIN"), "bluetooth", "stations");
+        private static readonly string Stations = Path.Combine(Stand.State, "bluetooth", "stations");
 
-        private static void Radio(params string[] lines)
+        private static void Press(Window w, string button)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Stations));
-            File.WriteAllLines(Stations, lines);
+            w.Click(button);
+            w.Until(() => w.Get<MoonButton>(button).Enabled, "the stations");
         }
 
+        // Another Bluetooth device is left alone; without the state file the PC has no adapter.
         [Fact]
-        public void SwitchesEveryStationOnThenToSleep()
+        public void PageButtonsSwitchTheStationsAndTellWhenThereIsNoAdapter()
         {
-            Radio("LHB-1A2B3C4D off", "LHB-0099AABB off");
-            var lines = new List<string>();
-            Assert.Equal(2, BaseStations.SetPower(true, lines.Add));
-            Assert.Equal(new[] { "LHB-1A2B3C4D on", "LHB-0099AABB on" }, File.ReadAllLines(Stations));
-            Assert.Contains("2 base stations trouvées.", lines);
-            Assert.Contains("LHB-1A2B3C4D allumée.", lines);
-
-            Assert.Equal(2, BaseStations.SetPower(false, lines.Add));
-            Assert.Equal(new[] { "LHB-1A2B3C4D off", "LHB-0099AABB off" }, File.ReadAllLines(Stations));
+            Stand.Write("bluetooth/stations", "LHB-1A2B3C4D off", "Casque audio", "LHB-0099AABB off");
+            using (var w = new Window())
+            {
+                w.Page(3);
+                Press(w, "btnBaseOn");
+                Assert.Equal("2 base stations allumées.", w.Label("lblBase"));
+                Assert.Equal(new[] { "LHB-1A2B3C4D on", "Casque audio", "LHB-0099AABB on" }, File.ReadAllLines(Stations));
+                Press(w, "btnBaseOff");
+                Assert.Equal("2 base stations en veille.", w.Label("lblBase"));
+                Assert.Equal(new[] { "LHB-1A2B3C4D off", "Casque audio", "LHB-0099AABB off" }, File.ReadAllLines(Stations));
+                File.Delete(Stations);
+                Press(w, "btnBaseOn");
+                Assert.Equal("Aucun adaptateur Bluetooth sur ce PC.", w.Label("lblBase"));
+                Assert.Equal(Theme.Red, w.Get<System.Windows.Forms.Label>("lblBase").ForeColor);
+            }
         }
 
         [Fact]
@@ -35,18 +46,12 @@ namespace SunQuest.Tests
         {
             // Other BLE devices and names off the LHB- + 8 hex digits rule are not stations.
             string[] others = { "Casque audio", "LHB-1A2B3C4 off", "LHB-1A2B3C4G off", "XHB-1A2B3C4D off" };
-            Radio(others);
+            Stand.Write("bluetooth/stations", others);
             var lines = new List<string>();
             Assert.Equal(0, BaseStations.SetPower(true, lines.Add));
             Assert.Equal(others, File.ReadAllLines(Stations));
             Assert.Equal("Aucune base station branchée à portée du PC.", lines[lines.Count - 1]);
-        }
-
-        [Fact]
-        public void WithoutAdapterThrows()
-        {
-            if (File.Exists(Stations)) File.Delete(Stations);
-            Assert.Throws<InvalidOperationException>(() => BaseStations.SetPower(true, line => { }));
+            File.Delete(Stations);
         }
     }
 }

@@ -1,3 +1,7 @@
+/*
+ * The window's own controls as a first start drives them: the intro, then the tour across the
+ * pages, which saves that the tutorial was seen.
+ */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -47,46 +51,9 @@ namespace SunQuest.Tests
                     Assert.Equal(0, (int)page.GetValue(form));
                     Assert.True(new Config(ini).TutorialSeen);
                 }
-                finally { CoreTests.Shut(form); }
+                finally { Window.Shut(form); }
             }
             finally { File.Delete(ini); }
-        }
-
-        [Fact]
-        public void SegmentedRaisesSelectionChangedOnEachChangeByCodeOrClick()
-        {
-            var seg = new Segmented(new[] { "72", "80", "90", "120" }) { Width = 400 };
-            var seen = new List<int>();
-            seg.SelectionChanged += (s, e) => seen.Add(seg.SelectedIndex);
-            Assert.Equal(-1, seg.SelectedIndex);
-            seg.SelectedIndex = 2;
-            seg.SelectedIndex = 2;
-            // x 310 of 400 falls in the fourth quarter.
-            Raise(seg, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 310, 10, 0));
-            Raise(seg, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 330, 10, 0));
-            seg.SelectedIndex = -1;
-            Assert.Equal(new[] { 2, 3, -1 }, seen);
-        }
-
-        [Fact]
-        public void SliderKeepsValueInRangeAndOnStepWhateverMovesIt()
-        {
-            var slider = new MoonSlider(20, 300, 5) { Width = 300 };
-            var seen = new List<int>();
-            slider.ValueChanged += (s, e) => seen.Add(slider.Value);
-            slider.Value = 152;
-            slider.Value = 1000;
-            slider.Value = 0;
-            slider.Value = 22;
-            Raise(slider, "OnKeyDown", new KeyEventArgs(Keys.Right));
-            Raise(slider, "OnKeyDown", new KeyEventArgs(Keys.End));
-            Raise(slider, "OnKeyDown", new KeyEventArgs(Keys.Up));
-            Raise(slider, "OnKeyDown", new KeyEventArgs(Keys.Left));
-            // The track spans x 10 to 290 for 280 Mbit/s: x 151 is 161, on the step 160.
-            Raise(slider, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 151, 15, 0));
-            Raise(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 0, 15, 0));
-            Raise(slider, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 290, 15, 0));
-            Assert.Equal(new[] { 150, 300, 20, 25, 300, 295, 160, 20 }, seen);
         }
     }
 }

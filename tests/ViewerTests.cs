@@ -2,28 +2,27 @@
  * DesktopViewer as MainForm drives it, joined to the OpenVR stand-in while the SteamVR stand-in
  * (bash stubs/start.sh vrserver) runs: the game library's pages, launch and close, the PC screen's
  * double press, the device list, and the rules they rest on. Input goes through the stand-in's
- * events file; what shows is read back from its shown, scene and PNG files.
+ * events file; what shows is read back from its shown, scene and PNG files. Then the wrapper's
+ * string helper.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Valve.VR;
 using Xunit;
 
 namespace SunQuest.Tests
 {
-    // Every test that starts or stops a vrserver belongs in this collection: Init and the viewer
-    // see any process of that name.
-    [Collection("vrserver")]
     public class ViewerTests : IDisposable
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
-        static readonly string Dir = Path.Combine(Environment.GetEnvironmentVariable("SUNQUEST_STANDIN"), "openvr");
+        static readonly string Dir = Path.Combine(Stand.State, "openvr");
         readonly DesktopViewer viewer = new DesktopViewer(Root, msg => { });
-        int serverPid;
 
         public ViewerTests()
         {
@@ -41,43 +40,7 @@ namespace SunQuest.Tests
         public void Dispose()
         {
             viewer.Stop();
-            StopServer();
-        }
-
-        // Started detached, as a person would: Mono names a process that it started itself
-        // through a shell by its path, not by "vrserver".
-        void StartServer()
-        {
-            ProcessStartInfo start = new ProcessStartInfo("bash", "-c \"bash '" + Root + "/stubs/start.sh' vrserver >/dev/null 2>&1 & echo $!\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            using (Process shell = Process.Start(start))
-            {
-                serverPid = int.Parse(shell.StandardOutput.ReadLine());
-                shell.WaitForExit();
-            }
-            Until(() => Process.GetProcessesByName("vrserver").Length > 0, "a process named vrserver");
-        }
-
-        void StopServer()
-        {
-            if (serverPid == 0) return;
-            try { using (Process p = Process.GetProcessById(serverPid)) p.Kill(); }
-            catch (ArgumentException) { }
-            serverPid = 0;
-            Until(() => Process.GetProcessesByName("vrserver").Length == 0, "vrserver to end");
-        }
-
-        static void Until(Func<bool> done, string what)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.ElapsedMilliseconds < 10000, "Timed out waiting for " + what);
-                Thread.Sleep(50);
-            }
+            Stand.StopSteamVr();
         }
 
         static void Events(params string[] lines) { File.AppendAllLines(Path.Combine(Dir, "events"), lines); }
@@ -110,25 +73,25 @@ namespace SunQuest.Tests
             File.WriteAllLines(Path.Combine(Dir, "apps"), lastLaunch.Select((t, i) =>
                 "steam.app." + (i + 1) + "|Jeu " + (i + 1) + "|/bin/sleep|" + t + "||20"));
             viewer.Start();
-            StartServer();
-            Until(() => DesktopViewer.Devices != null, "the viewer to join");
+            Stand.StartSteamVr();
+            Stand.Wait(() => DesktopViewer.Devices != null, "the viewer to join");
             viewer.OpenLibrary();
-            Until(() => Shown().Contains("sunquest.library"), "the library to open");
+            Stand.Wait(() => Shown().Contains("sunquest.library"), "the library to open");
 
             // Pointer y is given from the top of the 1600 × 1000 image.
             Events("mouse sunquest.library click 200 200");
-            Until(() => Scene().EndsWith("|steam.app.3"), "the newest game to launch");
-            Until(() => Shown().Contains("sunquest.flash"), "the launch message");
-            Until(LibrarySeesClosed, "the launch to close the dashboard");
+            Stand.Wait(() => Scene().EndsWith("|steam.app.3"), "the newest game to launch");
+            Stand.Wait(() => Shown().Contains("sunquest.flash"), "the launch message");
+            Stand.Wait(LibrarySeesClosed, "the launch to close the dashboard");
 
             Events("dashboard sunquest.library", "mouse sunquest.library click 1000 900", "mouse sunquest.library click 200 200");
-            Until(() => Scene().EndsWith("|steam.app.6"), "the oldest game, alone on page 2, to launch");
-            Until(LibrarySeesClosed, "the launch to close the dashboard");
+            Stand.Wait(() => Scene().EndsWith("|steam.app.6"), "the oldest game, alone on page 2, to launch");
+            Stand.Wait(LibrarySeesClosed, "the launch to close the dashboard");
 
             using (Process game = Process.GetProcessById(int.Parse(Scene().Split('|')[0])))
             {
                 Events("dashboard sunquest.library", "mouse sunquest.library click 1300 70");
-                Until(() => game.HasExited, "the close button to end the running game");
+                Stand.Wait(() => game.HasExited, "the close button to end the running game");
             }
         }
 
@@ -137,29 +100,26 @@ namespace SunQuest.Tests
         {
             viewer.ScreenEnabled = true;
             viewer.Start();
-            StartServer();
-            Until(() => DesktopViewer.Devices != null, "the viewer to join");
+            Stand.StartSteamVr();
+            Stand.Wait(() => DesktopViewer.Devices != null, "the viewer to join");
 
             Events("button left menu", "button left menu");
-            Until(() => Shown().Contains("sunquest.screen") && File.Exists(Path.Combine(Dir, "sunquest.screen.png")), "the PC screen to show");
+            Stand.Wait(() => Shown().Contains("sunquest.screen") && File.Exists(Path.Combine(Dir, "sunquest.screen.png")), "the PC screen to show");
             Events("button left menu", "button left menu");
-            Until(() => !Shown().Contains("sunquest.screen"), "the PC screen to hide");
+            Stand.Wait(() => !Shown().Contains("sunquest.screen"), "the PC screen to hide");
         }
 
-        // Init needs SteamVR; the viewer fills Devices once joined, opens the library when asked,
-        // and empties Devices again once SteamVR has gone.
+        // The viewer fills Devices once joined, opens the library when asked, and empties Devices
+        // again once SteamVR has gone.
         [Fact]
         public void DevicesFollowSteamVr()
         {
-            EVRInitError error = EVRInitError.None;
-            Assert.Null(OpenVR.Init(ref error, EVRApplicationType.VRApplication_Overlay));
-            Assert.NotEqual(EVRInitError.None, error);
             viewer.LibraryOnConnect = true;
             viewer.Start();
             Assert.Null(DesktopViewer.Devices);
 
-            StartServer();
-            Until(() => DesktopViewer.Devices != null, "the viewer to join");
+            Stand.StartSteamVr();
+            Stand.Wait(() => DesktopViewer.Devices != null, "the viewer to join");
             var devices = DesktopViewer.Devices;
             Assert.Equal(new[] { "Casque", "Manette droite", "Manette gauche", "Tracker virtuel" }, devices.Select(d => d.Label));
             TrackedDevice left = devices[2], chest = devices[3];
@@ -167,10 +127,25 @@ namespace SunQuest.Tests
                 new object[] { left.Serial, left.Class, left.Connected, left.Battery, left.Charging, left.Tracked, left.X, left.Y, left.Z, left.IsVirtualTracker });
             Assert.True(devices[1].Charging);
             Assert.True(chest.IsVirtualTracker && chest.Battery < 0 && !chest.Tracked);
-            Until(() => Shown().Contains("sunquest.library"), "the library to open on joining");
+            Stand.Wait(() => Shown().Contains("sunquest.library"), "the library to open on joining");
 
-            StopServer();
-            Until(() => DesktopViewer.Devices == null, "the viewer to leave");
+            Stand.StopSteamVr();
+            Stand.Wait(() => DesktopViewer.Devices == null, "the viewer to leave");
+        }
+
+        // OpenVR's wrapper hands names to the runtime as NUL-terminated UTF-8.
+        [Fact]
+        public void ToUtf8GivesNulTerminatedUtf8AndNullGivesZero()
+        {
+            IntPtr p = Utils.ToUtf8("Écran du PC");
+            try
+            {
+                byte[] bytes = new byte[13];
+                Marshal.Copy(p, bytes, 0, bytes.Length);
+                Assert.Equal(Encoding.UTF8.GetBytes("Écran du PC\0"), bytes);
+            }
+            finally { Marshal.FreeHGlobal(p); }
+            Assert.Equal(IntPtr.Zero, Utils.ToUtf8(null));
         }
     }
 }

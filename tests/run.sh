@@ -9,9 +9,10 @@ runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.
 tmp=$(mktemp -d)
 mkdir -p "$tmp/home"
 set +e
-env HOME="$tmp/home" SUNQUEST_STANDIN="$tmp/state" LOCALAPPDATA="$tmp/LocalAppData" "ProgramFiles(x86)=$tmp/ProgramFilesX86" \
+# ProgramFiles(x86) is set past xvfb-run: its shell drops a name that holds parentheses.
+env HOME="$tmp/home" SUNQUEST_STANDIN="$tmp/state" LOCALAPPDATA="$tmp/LocalAppData" \
     XDG_VIDEOS_DIR="$tmp/Videos" MONO_IOMAP=all PATH="$root/stubs/bin:$PATH" \
-    xvfb-run -a mono "$runner" "$root/tests/bin/Release/SunQuest.Tests.dll" -noshadow -xml "$tmp/results.xml"
+    xvfb-run -a env "ProgramFiles(x86)=$tmp/ProgramFilesX86" mono "$runner" "$root/tests/bin/Release/SunQuest.Tests.dll" -noshadow -xml "$tmp/results.xml"
 code=$?
 set -e
 total=$(grep -o 'total="[0-9]*"' "$tmp/results.xml" | head -1 | tr -dc 0-9)
