@@ -76,9 +76,9 @@ namespace SunQuest.Tests
             Stand.StartSteamVr();
             Stand.Wait(() => DesktopViewer.Devices != null, "the viewer to join");
             viewer.OpenLibrary();
-            Stand.Wait(() => Shown().Contains("sunquest.library"), "the library to open");
+            // A person points at the page once its image shows; y is given from its top.
+            Stand.Wait(() => Shown().Contains("sunquest.library") && File.Exists(Path.Combine(Dir, "sunquest.library.png")), "the library to show");
 
-            // Pointer y is given from the top of the 1600 × 1000 image.
             Events("mouse sunquest.library click 200 200");
             Stand.Wait(() => Scene().EndsWith("|steam.app.3"), "the newest game to launch");
             Stand.Wait(() => Shown().Contains("sunquest.flash"), "the launch message");
