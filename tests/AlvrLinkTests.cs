@@ -5,7 +5,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace SunQuest.Tests
@@ -31,7 +30,7 @@ namespace SunQuest.Tests
                     + "}, \"video\": {\"preferred_fps\": " + fps + ", \"bitrate\": {\"mode\": {\"variant\": \"ConstantMbps\", \"ConstantMbps\": 150}}}}}");
                 File.WriteAllText(Path.Combine(root, "openvr", "openvrpaths.vrpath"),
                     "{\"external_drivers\": [\"" + Alvr + "\"], \"jsonid\": \"vrpathreg\", \"version\": 1}");
-                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "vrserver", "bin", "Release", "vrserver.exe");
+                string exe = Path.Combine(Stand.Root, "stubs", "vrserver", "bin", "Release", "vrserver.exe");
                 var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
                 start.EnvironmentVariables["LOCALAPPDATA"] = root;
                 process = Process.Start(start);
@@ -51,13 +50,6 @@ namespace SunQuest.Tests
             }
         }
 
-        static bool Within(int seconds, Func<bool> done)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done() && DateTime.UtcNow < end) Thread.Sleep(100);
-            return done();
-        }
-
         // The link gets the session's figures, moves to the new server when the port changes, and
         // Latest empties once that server is gone.
         [Fact]
@@ -68,13 +60,13 @@ namespace SunQuest.Tests
             {
                 AlvrLink.Port = first.Port;
                 AlvrLink.Start();
-                Assert.True(Within(10, () => AlvrLink.Latest?.ClientFps == 90));
+                Stand.Wait(() => AlvrLink.Latest?.ClientFps == 90, "the first server's statistics");
                 Assert.Equal(new[] { 90.0, 150.0 }, new[] { AlvrLink.Latest.ServerFps, AlvrLink.Latest.Mbps });
 
                 AlvrLink.Port = second.Port;
-                Assert.True(Within(10, () => AlvrLink.Latest?.ClientFps == 72));
+                Stand.Wait(() => AlvrLink.Latest?.ClientFps == 72, "the second server's statistics");
                 second.Stop();
-                Assert.True(Within(6, () => AlvrLink.Latest == null));
+                Stand.Wait(() => AlvrLink.Latest == null, "the statistics to go stale");
             }
         }
 

@@ -5,7 +5,6 @@
  * ProgramFiles(x86) point to during the test.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;

@@ -3,7 +3,6 @@
  * the Corps et trackers page's buttons, and the rule that only "LHB-" plus 8 hex digits is a
  * station.
  */
-using System;
 using System.Collections.Generic;
 using System.IO;
 using Xunit;

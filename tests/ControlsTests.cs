@@ -24,7 +24,7 @@ namespace SunQuest.Tests
         [Fact]
         public void FirstStartPlaysIntroThenTourAcrossPagesAndSavesTutorialSeen()
         {
-            string ini = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SunQuest.ini");
+            string ini = Window.Ini;
             File.Delete(ini);
             try
             {

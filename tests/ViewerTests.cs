@@ -12,7 +12,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
 using Valve.VR;
 using Xunit;
 
@@ -20,9 +19,8 @@ namespace SunQuest.Tests
 {
     public class ViewerTests : IDisposable
     {
-        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
         static readonly string Dir = Path.Combine(Stand.State, "openvr");
-        readonly DesktopViewer viewer = new DesktopViewer(Root, msg => { });
+        readonly DesktopViewer viewer = new DesktopViewer(Stand.Root, msg => { });
 
         public ViewerTests()
         {

@@ -139,6 +139,8 @@ namespace SunQuest.Tests
     internal static class Stand
     {
         public static readonly string State = Environment.GetEnvironmentVariable("SUNQUEST_STANDIN");
+        /// <summary>The project's root, above tests/bin/Release.</summary>
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
 
         /// <summary>An ALVR session as ALVR writes it, its web server port to fill in.</summary>
         public const string Session = @"{""server_version"":""20.11.1"",""openvr_config"":{""eye_resolution_width"":2144},
@@ -214,8 +216,7 @@ namespace SunQuest.Tests
         // through a shell by its path, not by "vrserver".
         public static void StartSteamVr()
         {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
-            using (Process shell = Process.Start(new ProcessStartInfo("bash", "-c \"bash '" + root + "/stubs/start.sh' vrserver >/dev/null 2>&1 &\"") { UseShellExecute = false }))
+            using (Process shell = Process.Start(new ProcessStartInfo("bash", "-c \"bash '" + Root + "/stubs/start.sh' vrserver >/dev/null 2>&1 &\"") { UseShellExecute = false }))
                 shell.WaitForExit();
             Wait(() => MainForm.IsRunning("vrserver"), "a process named vrserver");
         }

@@ -31,8 +31,7 @@ namespace Valve.VR
 
         private EVROverlayError Add(string key, bool dashboard, ref ulong handle)
         {
-            foreach (Entry e in overlays.Values)
-                if (e.Key == key) return EVROverlayError.KeyInUse;
+            if (Find(key) != null) return EVROverlayError.KeyInUse;
             handle = nextHandle++;
             overlays[handle] = new Entry { Key = key, Dashboard = dashboard };
             return EVROverlayError.None;
