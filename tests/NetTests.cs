@@ -34,6 +34,10 @@ namespace SunQuest.Tests
                 w.Until(() => w.Label("lblAdvice") == "Débit vidéo conseillé : 30 Mbit/s", "the 2.4 GHz reading");
                 Assert.Equal("2,4 GHz (2437 MHz)", w.Get<Label[]>("wifiHsValues")[1].Text);
                 Assert.Contains("Le casque est en 2,4 GHz", w.Label("lblTips"));
+                // A headset that gives one "Link speed" field, after a comma, shows it as its send speed.
+                Stand.Write("headset/headset.txt", "usb=yes", "wifi=SSID: \"Maison\", RSSI: -52, Frequency: 5180, Link speed: 866Mbps");
+                w.Set("wifiStamp", DateTime.MinValue);
+                w.Until(() => w.Get<Label[]>("wifiHsValues")[4].Text == "envoi 866 · réception 0 Mbit/s", "the single link speed");
             }
         }
 

@@ -1517,7 +1517,7 @@ namespace SunQuest
         /// joint key and mode all match the baseline, nothing else happens. Otherwise only the
         /// session's BodyTracking flag changes, which needs SteamVR to restart. The user is asked
         /// when SteamVR or the dashboard runs; the session edit runs in the background and the
-        /// baseline updates on the UI thread afterwards.
+        /// baseline updates on the UI thread once it succeeded.
         /// </summary>
         void SaveBody()
         {
@@ -2255,8 +2255,8 @@ namespace SunQuest
         /// <summary>
         /// Runs one action at a time; a call while busy is dropped without notice. An exception is
         /// logged by its innermost message. The continuation always clears busy on the UI thread,
-        /// re-enables the buttons, runs the optional follow-up, then polls so the rows show the
-        /// result.
+        /// re-enables the buttons, runs the optional follow-up when the action succeeded, then
+        /// polls so the rows show the result.
         /// </summary>
         void RunBusy(Action action, Action thenOnUi = null)
         {
@@ -2272,7 +2272,7 @@ namespace SunQuest
                 {
                     busy = false;
                     SetButtonsEnabled(true);
-                    if (thenOnUi != null) thenOnUi();
+                    if (thenOnUi != null && t.Exception == null) thenOnUi();
                     Poll();
                 }));
             });
@@ -3576,8 +3576,8 @@ namespace SunQuest
         /// Prompts on the UI thread: microphone without a virtual audio cable, then a restart if
         /// SteamVR or the dashboard runs. The background part stops them, loads the session,
         /// applies the values and codec fix, saves, stores a typed address in the config, sets
-        /// SteamVR's render scale when a width was chosen, and relaunches only if SteamVR ran. Then
-        /// the page reloads from disk, showing any adjusted values such as a switched codec.
+        /// SteamVR's render scale when a width was chosen, and relaunches only if SteamVR ran. Once
+        /// saved, the page reloads from disk, showing any adjusted values such as a switched codec.
         /// </summary>
         void SaveSettings()
         {

@@ -373,8 +373,8 @@ namespace SunQuest {
             if (int.TryParse(grab("(?<!Supported )Tx Link speed: (\\d+)"), out num)) h.TxMbps = num;
             if (int.TryParse(grab("(?<!Supported )Rx Link speed: (\\d+)"), out num)) h.RxMbps = num;
             // This fallback fills TxMbps only when no Tx speed was found, from a "Link speed:" not
-            // preceded by a word character or a space.
-            if (h.TxMbps <= 0 && int.TryParse(grab("(?<![\\w ])Link speed: (\\d+)"), out num)) h.TxMbps = num;
+            // preceded by a word and a space (", Link speed:" is taken, "Tx Link speed:" is not).
+            if (h.TxMbps <= 0 && int.TryParse(grab("(?<!\\w )Link speed: (\\d+)"), out num)) h.TxMbps = num;
             IPAddress ip;
             if (IPAddress.TryParse(grab("IP: /([\\d.]+)"), out ip)) h.Address = ip;
             // The line is rejected when both frequency and RSSI are missing or zero, so an SSID
