@@ -26,7 +26,7 @@ namespace SunQuest.Tests
                 w.Get<MoonSlider>("sldBitrate").Value = 150;
                 w.Get<Segmented>("segRes").SelectedIndex = 2;
                 foreach (string option in new[] { "tglGameAudio", "tglFoveation", "tglZone" }) w.Click(option);
-                w.Get<TextBox>("txtHostname").Text = "127.0.0.2";
+                w.Get<TextBox>("txtHeadsetIp").Text = "127.0.0.2";
                 w.Click("btnSave");
                 w.Idle();
                 string path = AlvrInstall.SessionPath(alvr);

@@ -261,7 +261,7 @@ namespace SunQuest
         Segmented segCodec, segRes;
         ToggleSwitch tglGameAudio, tglMic, tglSkeleton;
         Label lblBitrate, lblMicHint, lblClients, lblSettingsStatus;
-        TextBox txtHostname;
+        TextBox txtHeadsetIp;
         MoonButton btnSave, btnOpenAlvr, btnPresetLoad, btnPresetSave, btnPresetDelete;
         ToggleSwitch tglFoveation, tglZone;
         ComboBox cmbPresets;
@@ -836,9 +836,8 @@ namespace SunQuest
             AddLabel(1, "Garde la calibration des trackers entre les sessions.", Theme.Small, Theme.Dim, 666, 412, 390);
 
             AddLabel(1, "Adresse IP du casque (vide : trouvée toute seule)", Theme.Body, Theme.Soft, 124, 518);
-            // Despite its name it holds the headset's IP; empty means automatic. CaptureUi
-            // validates it with ValidIp.
-            txtHostname = AddTo(1, new TextBox
+            // Empty means automatic. CaptureUi validates it with ValidIp.
+            txtHeadsetIp = AddTo(1, new TextBox
             {
                 BorderStyle = BorderStyle.None,
                 BackColor = Theme.Field,
@@ -847,7 +846,7 @@ namespace SunQuest
                 Location = new Point(130, 552),
                 Size = new Size(200, 24),
             });
-            fields.Add(txtHostname);
+            fields.Add(txtHeadsetIp);
             lblClients = AddLabel(1, "", Theme.Small, Theme.Soft, 352, 554, 210);
 
             // Presets live next to the executable, apart from the ALVR session.
@@ -894,7 +893,7 @@ namespace SunQuest
             // The label follows every value change, including those made by code, before marking
             // the page dirty.
             sldBitrate.ValueChanged += (s, e) => { lblBitrate.Text = sldBitrate.Value + " Mbit/s"; MarkDirty(); };
-            txtHostname.TextChanged += dirty;
+            txtHeadsetIp.TextChanged += dirty;
         }
 
         // --- page Préférences -----------------------------------------------
@@ -1057,7 +1056,7 @@ namespace SunQuest
                 // overridden so the capture doesn't depend on the local install.
                 if (view.Item1 == 1)
                 {
-                    txtHostname.Text = "";
+                    txtHeadsetIp.Text = "";
                     lblClients.Text = Lang.T("Enregistré · vu en 192.168.1.42");
                     lblSettingsStatus.Text = "";
                     vbCable = true;  // pour une photo sans l'avertissement VB-CABLE
@@ -3389,7 +3388,7 @@ namespace SunQuest
         void SetSettingsEnabled(bool on)
         {
             foreach (var c in new Control[] { segFps, sldBitrate, segCodec, segRes, tglGameAudio, tglMic, tglSkeleton, tglFoveation,
-                tglZone, txtHostname, btnSave, cmbPresets, btnPresetLoad, btnPresetSave, btnPresetDelete })
+                tglZone, txtHeadsetIp, btnSave, cmbPresets, btnPresetLoad, btnPresetSave, btnPresetDelete })
                 c.Enabled = on;
         }
 
@@ -3442,7 +3441,7 @@ namespace SunQuest
                 // The client entry is keyed by the announced hostname; its value is shown as the
                 // headset address.
                 bool known = s.WifiClients.TryGetValue(SunClientHostname, out ip);
-                txtHostname.Text = known ? ip : "";
+                txtHeadsetIp.Text = known ? ip : "";
                 lblClients.Text = known
                     ? "Enregistré" + (config.HeadsetIp != "" ? " · vu en " + config.HeadsetIp : "")
                     : "Enregistré à la 1re connexion.";
@@ -3482,7 +3481,7 @@ namespace SunQuest
                 Foveation = tglFoveation.Checked,
                 ZoneMemory = tglZone.Checked,
                 EyeWidth = segRes.SelectedIndex >= 0 ? EyeWidths[segRes.SelectedIndex] : 0,
-                HeadsetIp = ValidIp(txtHostname.Text.Trim()),
+                HeadsetIp = ValidIp(txtHeadsetIp.Text.Trim()),
             };
         }
 
