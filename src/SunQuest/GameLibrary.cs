@@ -195,7 +195,7 @@ namespace SunQuest
             if (!visible) return false;
             while (overlays.PollNextOverlayEvent(overlay, ref ev, size))
             {
-                EVREventType et = (EVREventType)(uint)ev.eventType;
+                EVREventType et = (EVREventType)ev.eventType;
                 if (et == EVREventType.VREvent_MouseMove || et == EVREventType.VREvent_MouseButtonDown)
                 {
                     // Example: a pointer at mouse y 1000 becomes canvas y 0, the top edge. Hover

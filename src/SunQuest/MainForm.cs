@@ -1963,7 +1963,7 @@ namespace SunQuest
             bool gold = fx.NextDouble() < 0.15;
             return new FallingLeaf
             {
-                X = 80 + (float)fx.NextDouble() * (ClientSize.Width - SidebarWidth),
+                X = SidebarWidth + (float)fx.NextDouble() * (ClientSize.Width - SidebarWidth),
                 Y = top ? -30 : (float)fx.NextDouble() * ClientSize.Height,
                 Size = 7 + (float)fx.NextDouble() * 10,
                 Angle = (float)fx.NextDouble() * 360,
@@ -3604,8 +3604,7 @@ namespace SunQuest
                 }
                 var s = AlvrSession.Load(path);
                 values.ApplyTo(s);
-                // FixCodecForWidth is logged against the 4096 px limit named in the message.
-                if (s.FixCodecForWidth()) Log("Image de " + s.EncodedWidth + " px de large : trop pour le H264 (" + 4096 + " px max), codec passé en HEVC.");
+                if (s.FixCodecForWidth()) Log("Image de " + s.EncodedWidth + " px de large : trop pour le H264 (" + AlvrSession.H264MaxWidth + " px max), codec passé en HEVC.");
                 if (s.SuperSampling) Log("Résolution au-delà de l'écran du casque : filtre de réduction « super sampling » de Meta activé.");
                 s.Save();
                 Log("Réglages ALVR enregistrés.");
