@@ -1,5 +1,5 @@
 /*
- * What the job tests share: the window as Program.Main makes it (the INI beside the executable,
+ * What the tests share: the window as Program.Main makes it (the INI beside the executable,
  * then MainForm, shown and polled once), its controls reached as a click or a change would reach
  * them, the dialogs it opens answered as a person would, and the stand-ins' state (the folder of
  * $SUNQUEST_STANDIN, the SteamVR stand-in as a process named vrserver).

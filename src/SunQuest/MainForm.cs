@@ -1779,8 +1779,7 @@ namespace SunQuest
                 // The banner and its click handler are set up on the UI thread.
                 BeginInvoke(new Action(() =>
                 {
-                    var banner = "Nouvelle version " + latest + " disponible ›";
-                    lblUpdate.Text = Lang.T(banner);
+                    lblUpdate.Text = Lang.T("Nouvelle version " + latest + " disponible ›");
                     lblUpdate.Visible = true;
                     // Opens the release page in the default browser; errors are ignored.
                     lblUpdate.Click += (s, e) => { try { Process.Start(url); } catch { } };

@@ -48,8 +48,7 @@ namespace SunQuest
 
                 // The sun's centre is 104 px in from the right edge and 74 px down, which places
                 // it inside the electric glow drawn above.
-                PointF sunC = new PointF(size.Width - 104f, 74f);
-                Sun(g, sunC, 40f);
+                Sun(g, new PointF(size.Width - 104f, 74f), 40f);
 
                 // Sidebar sits above the art; its seam gets a maple->electric gradient line and a maple haze.
                 Rectangle side = new Rectangle(0, 0, sidebarWidth, size.Height);
